@@ -67,7 +67,7 @@ namespace SoDDiskLabels
         internal static float DiagUntil = -1f;
 
         // Only a leading key prefix is matched, never a number inside real text.
-        private static readonly Regex KeyPrefix =
+        internal static readonly Regex KeyPrefix =
             new Regex(@"^\d+_\d+_(?:(?:True|False)_)?", RegexOptions.Compiled);
 
         internal static object Prop(object o, string n)
@@ -186,7 +186,7 @@ namespace SoDDiskLabels
             string title = DiskName(d);
             // The body is built when Setup runs, so this sentence reflects what was installed at
             // that moment.
-            if (Plugin.BadgeInstalled.Value && ShopLabel.Installed(d)) sb.Append("You already have this disk installed.\n\n");
+            if (Plugin.BadgeInstalled.Value && ShopLabel.Installed(d)) sb.Append("You already have this disk installed.");
             AddEffect(sb, d, title, d.mainEffect1Name, d.mainEffect1Description, d.mainEffect1Value);
             AddEffect(sb, d, title, d.mainEffect2Name, d.mainEffect2Description, d.mainEffect2Value);
             AddEffect(sb, d, title, d.mainEffect3Name, d.mainEffect3Description, d.mainEffect3Value);

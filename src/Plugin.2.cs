@@ -8,131 +8,7 @@ using HarmonyLib;
 
 namespace SoDDiskLabels;
 
-[BepInPlugin("alnotra.sod.disklabels", "Sync Disk Labels", VER)]
-public class Plugin : BasePlugin
-{
-    internal static ManualLogSource L;
-    public const string VER = "1.3.0";
-    internal static ConfigEntry<bool> MarkInstalled;
-
-    public override void Load()
-    {
-        L = Log;
-        // Sorting
-        DiskSorter.Bind(Config);
-        MarkInstalled = Config.Bind("Shop", "MarkInstalled", true,
-            "In a shop's buy list, grey out and mark sync disks you already have installed.");
-
-
-        try
-        {
-            // Failing sorting patches are logged and skipped so the labels still load.
-            Harmony.CreateAndPatchAll(typeof(SortAfterUpdate));
-            Harmony.CreateAndPatchAll(typeof(SortOnOpen));
-            AddComponent<SortWatch>();
-        }
-        catch (Exception ex) { L.LogWarning("[SORT] patch failed: " + ex.Message); }
-
-        Harmony.CreateAndPatchAll(typeof(UpdateContentPatch));
-        Harmony.CreateAndPatchAll(typeof(SetupPatch));
-        Harmony.CreateAndPatchAll(typeof(HoverStartPatch));
-        Harmony.CreateAndPatchAll(typeof(HoverEndPatch));
-        Harmony.CreateAndPatchAll(typeof(InspectSetupPatch));
-        Harmony.CreateAndPatchAll(typeof(InspectSetNamePatch));
-
-        // Shop box panel: the generic "SyncDisk" button word.
-        try
-        {
-            Harmony.CreateAndPatchAll(typeof(ShopTextPatch));
-            Harmony.CreateAndPatchAll(typeof(ShopTooltipPatch));
-        }
-        catch (Exception ex) { L.LogWarning("[SHOP] patch failed: " + ex.GetType().Name + " " + ex.Message); }
-
-        // The text patches hook Strings, which the whole game calls; a failure there is logged and
-        // leaves the other hooks in place.
-        try
-        {
-            Harmony.CreateAndPatchAll(typeof(InspectComposePatch));
-            Harmony.CreateAndPatchAll(typeof(InspectGetPatch));
-            Harmony.CreateAndPatchAll(typeof(InspectConstructPatch));
-            Harmony.CreateAndPatchAll(typeof(InspectLoadContentPatch));
-        }
-        catch (Exception ex) { L.LogWarning("[SDL] text patches failed: " + ex.GetType().Name + " " + ex.Message); }
-        L.LogInfo("Sync Disk Labels " + VER + " loaded, 5 hooks registered, text patches on.");
-    }
-}
-
 public enum DiskOrder { Newest, Oldest, Name, MostUpgraded, LeastUpgraded }
-
-// Inventory squares: the game's name for a disk in the label is replaced with
-// its localised name.
-static class Labeler
-{
-    const string Dict = "evidence.syncdisks";
-    static readonly Dictionary<string, string> Cache = new Dictionary<string, string>();
-    static readonly HashSet<string> FiredHooks = new HashSet<string>();
-    internal static void Apply(InventorySquareController sq, string hook)
-    {
-        try
-        {
-            if (FiredHooks.Add(hook)) Plugin.L.LogInfo("[LABEL] hook " + hook + " fired for the first time");
-            if (sq == null) return;
-            var slot = sq.slot;
-            if (slot == null) return;
-            var it = slot.GetInteractable();
-            if (it == null) return;
-            var disk = it.syncDisk;
-            if (disk == null) return;
-            string dataKey = disk.name;
-            string nice = Lookup(dataKey);
-            if (nice == null) return;
-
-            // The label is read by reflection and changed only when it holds the name the game
-            // gave the item, so other text in the square is kept.
-            var label = GetProp(sq, "text");
-            if (label == null) return;
-            var p = label.GetType().GetProperty("text", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-            if (p == null || !p.CanWrite) return;
-            string txt = p.GetValue(label, null) as string;
-            string gameName = it.GetName();
-
-            // Only the game's own name is swapped; if the label does not contain it, for instance
-            // after an earlier swap, nothing changes.
-            if (string.IsNullOrEmpty(txt) || string.IsNullOrEmpty(gameName) || !txt.Contains(gameName)) return;
-            p.SetValue(label, txt.Replace(gameName, nice), null);
-        }
-        catch (Exception ex)
-        {
-            Plugin.L.LogWarning("[LABEL] error in " + hook + ": " + ex.GetType().Name + ": " + ex.Message);
-        }
-    }
-
-    static string Lookup(string key)
-    {
-        if (string.IsNullOrEmpty(key)) return null;
-        string cached;
-        if (Cache.TryGetValue(key, out cached)) return cached;
-        string raw = null;
-        try { raw = Strings.Get(Dict, key, Strings.Casing.asIs, false, true, false, null); }
-        catch (Exception ex) { Plugin.L.LogWarning("[LABEL] Strings.Get threw for " + key + ": " + ex.GetType().Name + ": " + ex.Message); }
-
-        // A result equal to or containing the key means no real entry; null is cached as well, so
-        // a missing disk is looked up only once.
-        string result = string.IsNullOrEmpty(raw) || raw == key || raw.Contains(key) ? null : raw;
-        Cache[key] = result;
-        Plugin.L.LogInfo("[LABEL] lookup " + Dict + " / " + key + " -> '" + (raw ?? "null") + "'"
-            + (result == null ? " (not used, label left as is)" : ""));
-        return result;
-    }
-
-    static object GetProp(object o, string prop)
-    {
-        if (o == null) return null;
-        var pi = o.GetType().GetProperty(prop, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-        if (pi == null) return null;
-        return pi.GetValue(o, null);
-    }
-}
 
 // Shop box panel: after the game sets a button's text, the disk's real name is
 // put in and the tooltip is refreshed.
@@ -143,6 +19,7 @@ public static class ShopTextPatch
     {
         ShopLabel.Apply(__instance);
         ShopTip.Apply(__instance);
+        InstalledBadge.ApplyShop(__instance);
     }
 }
 
