@@ -44,12 +44,15 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly List<ConfigEntryBase> entries = new();
+        // Values in the file that no entry is bound to yet; they are kept on saving.
+        private Dictionary<(string, string), string> orphans;
         internal readonly object Sync = new();
 
         public ConfigFile(string path)
         {
             ConfigFilePath = path;
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            orphans = Read();
         }
 
         public string ConfigFilePath { get; }
@@ -60,7 +63,7 @@ namespace BepInEx.Configuration
             lock (Sync)
             {
                 var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
-                if (Read().TryGetValue((section, key), out string? text)) entry.SetSerializedValue(text);
+                if (orphans.Remove((section, key), out string? text)) entry.SetSerializedValue(text);
                 entries.Add(entry);
                 Save();
                 return entry;
@@ -72,9 +75,9 @@ namespace BepInEx.Configuration
         {
             lock (Sync)
             {
-                var values = Read();
+                orphans = Read();
                 foreach (var entry in entries)
-                    if (values.TryGetValue((entry.Section, entry.Key), out string? text)) entry.SetSerializedValue(text);
+                    if (orphans.Remove((entry.Section, entry.Key), out string? text)) entry.SetSerializedValue(text);
             }
         }
 
@@ -94,6 +97,7 @@ namespace BepInEx.Configuration
                     sb.Append("## ").Append(entry.Description).Append('\n');
                     sb.Append(entry.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
                 }
+                foreach (var orphan in orphans) sb.Append('[').Append(orphan.Key.Item1).Append("]\n").Append(orphan.Key.Item2).Append(" = ").Append(orphan.Value).Append("\n\n");
                 File.WriteAllText(ConfigFilePath, sb.ToString());
             }
         }

@@ -30,8 +30,11 @@ public static class Strings
     public static string ComposeText(string text, object? baseObject, LinkSetting linkSetting = LinkSetting.automatic,
         object? additionalObject = null, object? evidence = null, bool option = false)
         => text;
+}
 
-    // Makes a child with a text on it, as the game's prefabs hold.
+// What the game's prefabs hold: a child with a text on it.
+internal static class Prefab
+{
     internal static TextMeshProUGUI NewText(Component owner, string childName, string text)
     {
         var go = new GameObject(childName);
@@ -77,7 +80,7 @@ public class InventorySquareController : MonoBehaviour
     public InventorySlot? slot { get; set; }
     public TextMeshProUGUI text { get; set; } = null!;
 
-    private void Awake() { text = Strings.NewText(this, "Text", ""); }
+    private void Awake() { text = Prefab.NewText(this, "Text", ""); }
 
     private void Paint() { text.text = slot?.GetInteractable()?.GetName() ?? ""; }
 
@@ -110,7 +113,7 @@ public class ShopSelectButtonController : MonoBehaviour
 
     private void Awake()
     {
-        text = Strings.NewText(this, "Text", "");
+        text = Prefab.NewText(this, "Text", "");
         tooltip = gameObject.AddComponent<TooltipController>();
     }
 
@@ -188,7 +191,7 @@ public class InfoWindow : MonoBehaviour
 
     private void Awake()
     {
-        titleText = Strings.NewText(this, "Title", "");
+        titleText = Prefab.NewText(this, "Title", "");
         content = gameObject.AddComponent<WindowContentController>();
         content.window = this;
     }
@@ -211,7 +214,7 @@ public class WindowContentController : MonoBehaviour
     public InfoWindow window { get; set; } = null!;
     public TextMeshProUGUI text { get; set; } = null!;
 
-    private void Awake() { text = Strings.NewText(this, "Content", ""); }
+    private void Awake() { text = Prefab.NewText(this, "Content", ""); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ConstructContent() => LoadContent();
@@ -233,7 +236,7 @@ public class ButtonController : MonoBehaviour
 
     private void Awake()
     {
-        text = Strings.NewText(this, "Text", "");
+        text = Prefab.NewText(this, "Text", "");
         button = gameObject.AddComponent<Button>();
     }
 }
@@ -262,7 +265,7 @@ public class UpgradesController : MonoBehaviour
     private void Awake()
     {
         Instance = this;
-        installedDisksText = Strings.NewText(this, "InstalledDisks", "Installed sync disks");
+        installedDisksText = Prefab.NewText(this, "InstalledDisks", "Installed sync disks");
         installedDisksText.fontSize = 30f;
         var go = new GameObject("List");
         go.transform.SetParent(transform, false);
@@ -306,7 +309,7 @@ public class SyncDiskElementController : MonoBehaviour
     private void Awake()
     {
         rect = (RectTransform)transform;
-        titleText = Strings.NewText(this, "Title", "");
+        titleText = Prefab.NewText(this, "Title", "");
         var go = new GameObject("UninstallButton");
         go.transform.SetParent(transform, false);
         uninstallButton = go.AddComponent<ButtonController>();
@@ -335,7 +338,7 @@ public class InteractionController : MonoBehaviour
     private void Awake()
     {
         Instance = this;
-        interactionText = Strings.NewText(this, "InteractionText", "");
+        interactionText = Prefab.NewText(this, "InteractionText", "");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

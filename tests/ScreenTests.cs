@@ -82,8 +82,10 @@ public class ScreenTests
         Assert.Equal(DiskOrder.Name, DiskSorter.Order.Value);
         Assert.Equal("Sort: name", button.text.text);
         Assert.Equal(new[] { "Alpha", "Bravo" }, World.Titles());
-        var reloaded = new ConfigFile(World.Plugin.Config.ConfigFilePath).Bind("Sort", "Order", DiskOrder.Newest, "");
-        Assert.Equal(DiskOrder.Name, reloaded.Value);
+        var (enabled, order) = (DiskSorter.Enabled, DiskSorter.Order);
+        DiskSorter.Bind(new ConfigFile(World.Plugin.Config.ConfigFilePath));
+        Assert.Equal(DiskOrder.Name, DiskSorter.Order.Value);
+        (DiskSorter.Enabled, DiskSorter.Order) = (enabled, order);
     }
 
     [Fact]
