@@ -20,7 +20,7 @@ namespace SoDDiskLabels
         {
             try
             {
-                if (sq == null || !Plugin.BadgeInstalled.Value) return;
+                if (sq == null) return;
                 Interactable item = sq.slot != null ? sq.slot.GetInteractable() : null;
                 SyncDiskPreset disk = item != null ? item.syncDisk : null;
                 Show(sq.transform, disk);
@@ -34,7 +34,7 @@ namespace SoDDiskLabels
         {
             try
             {
-                if (b == null || !Plugin.BadgeInstalled.Value) return;
+                if (b == null) return;
                 SyncDiskPreset disk = null;
                 if (b.sellMode && b.sellInteractable != null) disk = b.sellInteractable.syncDisk;
                 Show(b.transform, disk);
@@ -45,8 +45,8 @@ namespace SoDDiskLabels
         private static void Show(Transform t, SyncDiskPreset disk)
         {
             // A badge is only created when wanted. An existing one is toggled, so a square reused
-            // for another item loses it.
-            bool want = disk != null && ShopLabel.Installed(disk);
+            // for another item, or painted after the setting is turned off, loses it.
+            bool want = disk != null && Plugin.BadgeInstalled.Value && ShopLabel.Installed(disk);
             Transform badge = t.Find(Name);
             if (badge == null)
             {

@@ -42,15 +42,16 @@ namespace SoDDiskLabels
             catch (Exception e) { L.LogWarning("[SHOP] patch failed: " + e.GetType().Name + " " + e.Message); }
             // One try covers all four, so a failure skips the patches after it. The inspect title
             // still works, since InspectSetupPatch is applied earlier.
+            bool textOn = true;
             try {
                 Harmony.CreateAndPatchAll(typeof(InspectComposePatch));
                 Harmony.CreateAndPatchAll(typeof(InspectGetPatch));
                 Harmony.CreateAndPatchAll(typeof(InspectConstructPatch));
                 Harmony.CreateAndPatchAll(typeof(InspectLoadContentPatch));
             }
-            catch (Exception e) { L.LogWarning("[SDL] text patches failed: " + e.GetType().Name + " " + e.Message); }
+            catch (Exception e) { textOn = false; L.LogWarning("[SDL] text patches failed: " + e.GetType().Name + " " + e.Message); }
             try { Harmony.CreateAndPatchAll(typeof(LookAtPatch)); } catch (Exception e) { L.LogWarning("[LOOK] patch failed: " + e.GetType().Name + " " + e.Message); }
-            L.LogInfo("Sync Disk Labels 1.4.5 loaded, 5 hooks registered, text patches on.");
+            L.LogInfo("Sync Disk Labels 1.4.5 loaded, 5 hooks registered, text patches " + (textOn ? "on." : "failed."));
         }
     }
 }

@@ -61,12 +61,16 @@ public class InventoryTests
     {
         var installed = World.Disk("Kitty Hawk");
         World.Own((installed, true, 0));
+        var badged = Square(World.Item(installed));
         Plugin.BadgeInstalled.Value = false;
         try
         {
             var square = Square(World.Item(installed));
             Assert.Equal("Kitty Hawk", square.text.text);
             Assert.Null(square.transform.Find("SDLInstalledBadge"));
+            // Turned off while playing: a square painted again loses the badge it had.
+            badged.OnUpdateContent();
+            Assert.False(World.HasBadge(badged));
         }
         finally { Plugin.BadgeInstalled.Value = true; }
     }
