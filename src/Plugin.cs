@@ -51,7 +51,7 @@ namespace SoDDiskLabels
             }
             catch (Exception e) { textOn = false; L.LogWarning("[SDL] text patches failed: " + e.GetType().Name + " " + e.Message); }
             try { Harmony.CreateAndPatchAll(typeof(LookAtPatch)); } catch (Exception e) { L.LogWarning("[LOOK] patch failed: " + e.GetType().Name + " " + e.Message); }
-            L.LogInfo("Sync Disk Labels 1.4.5 loaded, 5 hooks registered, text patches " + (textOn ? "on." : "failed."));
+            L.LogInfo("Sync Disk Labels " + VER + " loaded, 5 hooks registered, text patches " + (textOn ? "on." : "failed."));
         }
     }
 }
