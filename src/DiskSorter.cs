@@ -91,7 +91,7 @@ namespace SoDDiskLabels
 
                 // The rows as they stand on screen, and each row's place in the
                 // game's own list.
-                var mine = rows.OrderByDescending(e => e.rect.anchoredPosition.y).ToList();
+                var onScreen = rows.OrderByDescending(e => e.rect.anchoredPosition.y).ToList();
                 // Row positions in the game's list are keyed by the wrapped native pointer, so a
                 // row found again through another wrapper object still maps to the same index.
                 var index = new Dictionary<IntPtr, int>();
@@ -99,10 +99,10 @@ namespace SoDDiskLabels
                     index[rows[i].Pointer] = i;
                 // The top row's installed state decides which group leads. If the screen shows
                 // uninstalled rows first, they stay first after any order is applied.
-                bool installedFirst = IsInstalled(mine[0]);
+                bool installedFirst = IsInstalled(onScreen[0]);
 
                 // Rows in the same state as the top one stay ahead of the rest.
-                var ordered = mine.OrderBy(e => IsInstalled(e) == installedFirst ? 0 : 1);
+                var ordered = onScreen.OrderBy(e => IsInstalled(e) == installedFirst ? 0 : 1);
                 switch (Order.Value)
                 {
                     // Newest reverses the game's list order, so the last-added row goes to the
@@ -156,19 +156,19 @@ namespace SoDDiskLabels
                     if (b?.text != null && b.text.text.Trim().Equals("Uninstall",
                             StringComparison.OrdinalIgnoreCase)) { src = b; break; }
             // The section header the button is placed beside.
-            var gtitle = uc.installedDisksText;
+            var header = uc.installedDisksText;
             // If there is nothing to copy yet, this returns without making anything. Later calls
             // from the watcher try again, and the wait is logged once only.
-            if (src == null || gtitle == null)
+            if (src == null || header == null)
             {
                 if (!toldWaiting)
                 {
                     toldWaiting = true;
-                    Plugin.L.LogInfo($"[SORT] no button to copy yet (disks {Rows(uc).Count}, header {gtitle != null})");
+                    Plugin.L.LogInfo($"[SORT] no button to copy yet (disks {Rows(uc).Count}, header {header != null})");
                 }
                 return;
             }
-            button = UnityEngine.Object.Instantiate(src.gameObject, gtitle.transform.parent);
+            button = UnityEngine.Object.Instantiate(src.gameObject, header.transform.parent);
             button.name = "DiskSortButton";
             button.SetActive(true);
             (button.GetComponent<LayoutElement>() ?? button.AddComponent<LayoutElement>()).ignoreLayout = true;
@@ -181,7 +181,7 @@ namespace SoDDiskLabels
             var rt = button.GetComponent<RectTransform>();
 
             // Level with the header
-            var sect = gtitle.rectTransform;
+            var sect = header.rectTransform;
             rt.anchorMin = new Vector2(0.5f, sect.anchorMin.y);
             rt.anchorMax = new Vector2(0.5f, sect.anchorMax.y);
             rt.pivot = new Vector2(0.5f, sect.pivot.y);
@@ -192,14 +192,14 @@ namespace SoDDiskLabels
             if (label != null)
             {
                 label.enableAutoSizing = false;
-                label.fontSize = gtitle.fontSize;
+                label.fontSize = header.fontSize;
                 label.alignment = TMPro.TextAlignmentOptions.Center;
                 // Its own longest caption.
                 wide = label.GetPreferredValues("Sort: least upgraded").x + 30f;
                 label.text = want;
             }
-            rt.sizeDelta = new Vector2(wide, Mathf.Min(sect.rect.height, gtitle.fontSize * 1.15f));
-            if (label != null) label.color = gtitle.color;
+            rt.sizeDelta = new Vector2(wide, Mathf.Min(sect.rect.height, header.fontSize * 1.15f));
+            if (label != null) label.color = header.color;
 
             rt.anchoredPosition = new Vector2(0, sect.anchoredPosition.y);
             // The height is cut to 42% of the header-based height. For a 30 pt header in a taller
@@ -250,12 +250,12 @@ namespace SoDDiskLabels
                 }
                 // No enabled image means there is nothing to measure, so the box is left as it is.
                 if (lo == float.MaxValue) return;
-                float pad = hi - lo;
-                float over = pad - rt.rect.height;
+                float drawn = hi - lo;
+                float over = drawn - rt.rect.height;
                 // The box is shrunk by however far the drawn images reach past it, but never below
                 // 4. A frame drawn 34 high on a 30 box gives 26 - 4 = 22.
                 float height = Mathf.Max(4f, FrameHeight - over);
-                Plugin.L.LogInfo($"[SORT] frame drawn {pad:0.0} high on a box of {rt.rect.height:0.0}, box set to {height:0.0}");
+                Plugin.L.LogInfo($"[SORT] frame drawn {drawn:0.0} high on a box of {rt.rect.height:0.0}, box set to {height:0.0}");
                 rt.sizeDelta = new Vector2(rt.sizeDelta.x, height);
             }
             catch (Exception ex) { Plugin.L.LogWarning("[SORT] fit: " + ex.Message); }
