@@ -1,9 +1,4 @@
 using System;
-using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Unity.IL2CPP;
-using BepInEx.Logging;
 using HarmonyLib;
 
 namespace SoDDiskLabels;
